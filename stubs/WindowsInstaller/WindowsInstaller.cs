@@ -23,12 +23,13 @@ namespace WindowsInstaller
         public readonly List<string> Log = new List<string>();
         public Action<string> OnLog = line => { };
 
+        private static readonly MethodInfo invoke = typeof(Session).Assembly
+            .GetType("Microsoft.Deployment.WindowsInstaller.CustomActionProxy")
+            .GetMethod("InvokeCustomAction", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+
         public ActionResult Run(string action)
         {
             current = this;
-            MethodInfo invoke = typeof(Session).Assembly
-                .GetType("Microsoft.Deployment.WindowsInstaller.CustomActionProxy")
-                .GetMethod("InvokeCustomAction", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             var remote = (IntPtr)(delegate* unmanaged<int, IntPtr, IntPtr*, void>)&Remote;
             string entryPoint = "ProcIDInstallerCustomActions!ProcIDInstallerCustomActions.CustomActions." + action;
             return (ActionResult)(int)invoke.Invoke(null, new object[] { SessionHandle, entryPoint, remote });
