@@ -10,7 +10,11 @@ namespace ProcIDInstallerCustomActions.Tests
     public class CustomActionsTests
     {
         private const string Flags = "flags\t\t: fpu vme de pse tsc msr pae mce cx8 apic sep mtrr pge mca cmov pat pse36 clflush dts acpi mmx fxsr sse sse2 ss ht tm pbe\n";
-        private const string IntelI7 = "model name\t: Intel(R) Core(TM) i7-4900MQ CPU @ 2.80GHz\ncpu family\t: 6\nmodel\t\t: 60\nstepping\t: 3\n" + Flags;
+        private static readonly string IntelI7 = Block("Intel(R) Core(TM) i7-4900MQ CPU @ 2.80GHz", 60, 3);
+
+        // One processor block of family 6, as /proc/cpuinfo gives it.
+        private static string Block(string name, int model, int stepping) =>
+            $"model name\t: {name}\ncpu family\t: 6\nmodel\t\t: {model}\nstepping\t: {stepping}\n" + Flags;
 
         private static InstallerSession Run(string cpuinfo, params string[] actions)
         {
@@ -46,7 +50,7 @@ namespace ProcIDInstallerCustomActions.Tests
         [InlineData("Celeron(R) N4020", "true")]
         public void IsIntelProcessor_MatchesIntelPentiumOrCeleronInAnyCase(string name, string expected)
         {
-            var session = Run($"model name\t: {name}\ncpu family\t: 6\nmodel\t\t: 60\nstepping\t: 3\n" + Flags, "IsIntelProcessor");
+            var session = Run(Block(name, 60, 3), "IsIntelProcessor");
             Assert.Equal(expected, session.Properties["IS_INTEL_PROCESSOR"]);
         }
 
@@ -54,7 +58,7 @@ namespace ProcIDInstallerCustomActions.Tests
         public void IsLegacySupportedProcessor_SignatureInNoRange_SetsZero()
         {
             // family 6, model 143, stepping 8: signature 0x806F8
-            var session = Run("model name\t: Intel(R) Xeon(R) Platinum 8480+\ncpu family\t: 6\nmodel\t\t: 143\nstepping\t: 8\n" + Flags, "IsLegacySupportedProcessor");
+            var session = Run(Block("Intel(R) Xeon(R) Platinum 8480+", 143, 8), "IsLegacySupportedProcessor");
             Assert.Equal("#0", session.Properties["IS_LEGACY_PROCESSOR"]);
             Assert.Contains("IsLegacySupportedProcessor: This CPU is not Supported = 526072", session.Log);
         }
