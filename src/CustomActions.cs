@@ -193,7 +193,7 @@ namespace ProcIDInstallerCustomActions
                     foreach (var item /* ManagementBaseObject */ in searcher.Get())
                     {
                         //Not all CPUs support ProcessorId property
-                        cpuID = Convert.ToUInt64(((ManagementObject)item)["ProcessorId"].ToString().Trim().Substring(11), 16);
+                        cpuID = Convert.ToUInt64(item["ProcessorId"].ToString().Trim().Substring(11), 16);
                     }
                 }
             }
@@ -219,7 +219,7 @@ namespace ProcIDInstallerCustomActions
                     // With several processors, the last name enumerated is the one returned.
                     foreach (var item /* ManagementBaseObject */ in searcher.Get())
                     {
-                        cpuName = ((ManagementObject)item)["Name"].ToString().Trim();
+                        cpuName = item["Name"].ToString().Trim();
                     }
                 }
             }
