@@ -16,7 +16,7 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             string path = Environment.GetEnvironmentVariable("WMI_CPUINFO") ?? "/proc/cpuinfo";
-            var blocks = new List<ManagementObject>();
+            var blocks = new List<ManagementBaseObject>();
             var fields = new Dictionary<string, string>();
             foreach (string line in File.ReadLines(path).Append(""))
             {
@@ -25,7 +25,7 @@ namespace System.Management
                     fields[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
                 else if (line.Trim().Length == 0 && fields.Count > 0)
                 {
-                    blocks.Add(new ManagementObject(fields));
+                    blocks.Add(new ManagementBaseObject(fields));
                     fields = new Dictionary<string, string>();
                 }
             }
@@ -37,18 +37,18 @@ namespace System.Management
 
     public class ManagementObjectCollection
     {
-        private readonly List<ManagementObject> objects;
+        private readonly List<ManagementBaseObject> objects;
 
-        internal ManagementObjectCollection(List<ManagementObject> objects) { this.objects = objects; }
+        internal ManagementObjectCollection(List<ManagementBaseObject> objects) { this.objects = objects; }
 
         public ManagementObjectEnumerator GetEnumerator() => new ManagementObjectEnumerator(objects);
 
         public class ManagementObjectEnumerator : IDisposable
         {
-            private readonly List<ManagementObject> objects;
+            private readonly List<ManagementBaseObject> objects;
             private int index = -1;
 
-            internal ManagementObjectEnumerator(List<ManagementObject> objects) { this.objects = objects; }
+            internal ManagementObjectEnumerator(List<ManagementBaseObject> objects) { this.objects = objects; }
 
             public bool MoveNext() => ++index < objects.Count;
 
@@ -89,10 +89,5 @@ namespace System.Management
         }
 
         public object this[string propertyName] => properties[propertyName];
-    }
-
-    public class ManagementObject : ManagementBaseObject
-    {
-        internal ManagementObject(Dictionary<string, string> fields) : base(fields) { }
     }
 }
